@@ -73,7 +73,7 @@ namespace PowerShellRunner
             {
                 // All files are looked up beside the executing assembly, not the working
                 // directory, so the service finds them whatever directory it starts in.
-                string settingsPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + @"\settings.ini";
+                string settingsPath = Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "settings.ini");
 
                 if (!File.Exists(settingsPath))
                 {
@@ -93,7 +93,7 @@ namespace PowerShellRunner
                     string users = management.ReadValue("Settings", "users");
                     scriptParameters.Add(environmentType);
                     scriptParameters.Add(users);
-                    scriptPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + @"\ReleaseSessions.ps1";
+                    scriptPath = Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "ReleaseSessions.ps1");
                     if (!File.Exists(scriptPath))
                     {
                         throw new FileNotFoundException("File Not Found in Path: " + scriptPath);
@@ -115,7 +115,7 @@ namespace PowerShellRunner
                     scriptParameters.Add(connectPassword);
                     scriptParameters.Add(connectDomain);
                     scriptParameters.Add(userList);
-                    scriptPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath) + @"\ReleaseSessionsV1.ps1";
+                    scriptPath = Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "ReleaseSessionsV1.ps1");
                     if (!File.Exists(scriptPath))
                     {
                         throw new FileNotFoundException("File Not Found in Path: " + scriptPath);

@@ -1,0 +1,38 @@
+namespace PowerShellRunner
+{
+    using System;
+    using System.IO;
+    using System.Reflection;
+    using System.Threading;
+    using log4net;
+    using log4net.Config;
+
+    /// <summary>
+    /// The program's start.
+    /// </summary>
+    internal static class Program
+    {
+        /// <summary>
+        /// Configures logging and runs the scheduler until Ctrl+C.
+        /// </summary>
+        /// <param name="args">The command line arguments.</param>
+        /// <returns>The exit code.</returns>
+        private static int Main(string[] args)
+        {
+            Assembly assembly = Assembly.GetEntryAssembly();
+            XmlConfigurator.Configure(LogManager.GetRepository(assembly), new FileInfo(assembly.Location + ".config"));
+
+            ScriptScheduler scheduler = new ScriptScheduler();
+            Thread worker = new Thread(scheduler.RunLoop);
+            Console.CancelKeyPress += (sender, eventArgs) =>
+            {
+                eventArgs.Cancel = true;
+                worker.Interrupt();
+            };
+            worker.Start();
+            worker.Join();
+            AppLog.ShutdownLog();
+            return 0;
+        }
+    }
+}
