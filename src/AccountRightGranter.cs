@@ -254,6 +254,8 @@ namespace PowerShellRunner
             // The SID comes from AllocHGlobal, and the cleanup below uses FreeSid on it.
             Sid = Marshal.AllocHGlobal(cbSid);
             bool lookupResult = LookupAccountName(string.Empty, accountName, Sid, ref cbSid, domainName, ref domainNameLength, ref use);
+            // Read at once: the Console calls below are imports that record a last error of their own.
+            int lookupError = Marshal.GetLastWin32Error();
 
             Console.WriteLine("LookupAccountName result = " + lookupResult);
             // IsValidSid is called before lookupResult is checked, so on a failed lookup it
@@ -263,10 +265,7 @@ namespace PowerShellRunner
 
             if (!lookupResult)
             {
-                // Marshal.GetLastWin32Error would give the error recorded for the SetLastError
-                // import; a direct GetLastError call may see a value changed by the runtime after
-                // the call.
-                Err = GetLastError();
+                Err = lookupError;
                 Console.WriteLine("LookupAccountName failed: " + Err);
             }
             else

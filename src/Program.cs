@@ -13,7 +13,7 @@ namespace PowerShellRunner
     internal static class Program
     {
         /// <summary>
-        /// Configures logging and runs the scheduler until Ctrl+C.
+        /// Configures logging, then grants a user right (-grant ACCOUNT RIGHT) or runs the scheduler until Ctrl+C.
         /// </summary>
         /// <param name="args">The command line arguments.</param>
         /// <returns>The exit code.</returns>
@@ -21,6 +21,10 @@ namespace PowerShellRunner
         {
             Assembly assembly = Assembly.GetEntryAssembly();
             XmlConfigurator.Configure(LogManager.GetRepository(assembly), new FileInfo(assembly.Location + ".config"));
+            if (args.Length == 3 && args[0] == "-grant")
+            {
+                return (int)new AccountRightGranter().GrantAccountRight(args[1], args[2]);
+            }
 
             ScriptScheduler scheduler = new ScriptScheduler();
             Thread worker = new Thread(scheduler.RunLoop);

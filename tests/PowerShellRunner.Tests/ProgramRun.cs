@@ -27,9 +27,17 @@ namespace PowerShellRunner.Tests
         internal ProgramRun()
         {
             this.Folder = Directory.CreateTempSubdirectory("PowerShellRunner.Tests.").FullName;
-            foreach (string file in Directory.GetFiles(ProgramDirectory))
+            foreach (FileInfo file in new DirectoryInfo(ProgramDirectory).GetFiles())
             {
-                File.Copy(file, Path.Combine(this.Folder, Path.GetFileName(file)));
+                string copy = Path.Combine(this.Folder, file.Name);
+                if (file.LinkTarget != null)
+                {
+                    File.CreateSymbolicLink(copy, file.LinkTarget);
+                }
+                else
+                {
+                    file.CopyTo(copy);
+                }
             }
 
             foreach (string directory in Directory.GetDirectories(ProgramDirectory))
