@@ -407,6 +407,10 @@ namespace PowerShellRunner
                     process.StartInfo.RedirectStandardOutput = true;
                     process.StartInfo.RedirectStandardError = true;
                     bool started = process.Start();
+                    // Both streams are read while the script runs, so a script that writes more
+                    // than a pipe holds does not block on its write.
+                    System.Threading.Tasks.Task<string> outputRead = process.StandardOutput.ReadToEndAsync();
+                    System.Threading.Tasks.Task<string> errorRead = process.StandardError.ReadToEndAsync();
                     DateTime startTime = DateTime.UtcNow;
                     bool timedOut = false;
                     // Exit and timeout are checked every 3 seconds, so the kill can come up to 3
@@ -433,18 +437,13 @@ namespace PowerShellRunner
                     }
                     else
                     {
-                        // Output is read only after exit. A script that writes more than the pipe
-                        // buffer holds can block on its write and then be killed by the timeout
-                        // instead of finishing.
-                        string output = process.StandardOutput.ReadToEnd();
+                        string output = outputRead.Result;
                         if (!string.IsNullOrEmpty(output))
                         {
                             AppLog.LogInfo(output.TrimEnd(new char[] { '\n' }));
                         }
 
-                        // stderr is read after stdout is fully drained, so a process that fills
-                        // the stderr buffer first can stall.
-                        string error = process.StandardError.ReadToEnd();
+                        string error = errorRead.Result;
                         if (!string.IsNullOrEmpty(error))
                         {
                             AppLog.LogError(error.TrimEnd(new char[] { '\n' }));

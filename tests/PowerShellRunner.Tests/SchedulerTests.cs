@@ -59,6 +59,23 @@ namespace PowerShellRunner.Tests
         }
 
         [Fact]
+        public void ProcessModeLogsOutputLargerThanAPipeHolds()
+        {
+            using (ProgramRun run = new ProgramRun())
+            {
+                run.Write("ReleaseSessions.ps1", "1..3000 | ForEach-Object { 'line {0:d4} {1}' -f $_, ('x' * 60) }; [Console]::Error.WriteLine('written')");
+                run.Settings("citrix", 1, "1");
+                run.Start();
+
+                Assert.True(run.WaitFor("line 3000"), run.Output);
+                run.Stop();
+                Assert.Contains("line 0001", run.Output);
+                Assert.Contains("ERROR written", run.Output);
+                Assert.DoesNotContain("timeout", run.Output);
+            }
+        }
+
+        [Fact]
         public void MissingSettingsFileEndsTheProgramWithAnInitializationError()
         {
             using (ProgramRun run = new ProgramRun())
