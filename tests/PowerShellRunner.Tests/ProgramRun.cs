@@ -1,7 +1,6 @@
 namespace PowerShellRunner.Tests
 {
     using System;
-    using System.Collections.Generic;
     using System.Diagnostics;
     using System.IO;
     using System.Linq;
@@ -131,6 +130,7 @@ namespace PowerShellRunner.Tests
                 throw new TimeoutException("The program did not end: " + this.Output);
             }
 
+            // Without a timeout it also waits for the last redirected output.
             this.process.WaitForExit();
             return this.process.ExitCode;
         }
