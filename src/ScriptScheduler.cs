@@ -360,6 +360,11 @@ namespace PowerShellRunner
                         // indefinitely.
                         results = powerShell.Invoke();
                     }
+                    catch (System.Threading.ThreadInterruptedException)
+                    {
+                        // A stop ends the loop; disposing the runspace ends the script's process.
+                        throw;
+                    }
                     catch (Exception invokeException)
                     {
                         AppLog.LogError("Powershell Script/Execution Error: " + invokeException.Message);
@@ -428,7 +433,16 @@ namespace PowerShellRunner
                             break;
                         }
 
-                        System.Threading.Thread.Sleep(new System.TimeSpan(0, 0, 3));
+                        try
+                        {
+                            System.Threading.Thread.Sleep(new System.TimeSpan(0, 0, 3));
+                        }
+                        catch (System.Threading.ThreadInterruptedException)
+                        {
+                            // A stop ends the script with the loop, so it is not left running.
+                            process.Kill();
+                            throw;
+                        }
                     }
 
                     if (timedOut)
@@ -450,6 +464,10 @@ namespace PowerShellRunner
                         }
                     }
                 }
+            }
+            catch (System.Threading.ThreadInterruptedException)
+            {
+                throw;
             }
             catch (Exception processException)
             {

@@ -3,6 +3,7 @@ namespace PowerShellRunner.Tests
     using System;
     using System.IO;
     using System.Text;
+    using System.Threading;
     using Xunit;
 
     /// <summary>
@@ -72,6 +73,25 @@ namespace PowerShellRunner.Tests
                 Assert.Contains("line 0001", run.Output);
                 Assert.Contains("ERROR written", run.Output);
                 Assert.DoesNotContain("timeout", run.Output);
+            }
+        }
+
+        [Theory]
+        [InlineData(0)]
+        [InlineData(1)]
+        public void CtrlCWhileTheScriptRunsEndsTheProgramAndTheScript(int runPsScriptOption)
+        {
+            using (ProgramRun run = new ProgramRun())
+            {
+                run.Write("ReleaseSessions.ps1", "Set-Content \"$PSScriptRoot/started.txt\" 1; Start-Sleep -Seconds 5; Set-Content \"$PSScriptRoot/finished.txt\" 1");
+                run.Settings("citrix", runPsScriptOption, "5");
+                run.Start();
+
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(run.Folder, "started.txt")), 90000), run.Output);
+                Assert.Equal(0, run.Stop());
+                Thread.Sleep(7000);
+                Assert.False(File.Exists(Path.Combine(run.Folder, "finished.txt")), run.Output);
+                Assert.DoesNotContain("ERROR", run.Output);
             }
         }
 
