@@ -164,13 +164,13 @@ namespace PowerShellRunner
         /// <param name="accountSid">The Sid.</param>
         /// <param name="userRights">The User Rights.</param>
         /// <param name="countOfRights">The Count.</param>
-        /// <returns>Output as long</returns>
+        /// <returns>Output as uint</returns>
         [DllImport("advapi32.dll", EntryPoint = "LsaAddAccountRights", SetLastError = true, PreserveSig = true)]
-        private static extern long LsaAddAccountRights(
+        private static extern uint LsaAddAccountRights(
             IntPtr policyHandle, 
             IntPtr accountSid,
             LsaUnicodeString[] userRights,
-            long countOfRights);
+            uint countOfRights);
 
         /// <summary>
         /// The FreeSid method.
@@ -227,9 +227,9 @@ namespace PowerShellRunner
         /// The LsaNtStatusToWinError method.
         /// </summary>
         /// <param name="status">The Status.</param>
-        /// <returns>Output as long</returns>
+        /// <returns>Output as uint</returns>
         [DllImport("advapi32.dll", EntryPoint = "LsaNtStatusToWinError")]
-        private static extern long LsaNtStatusToWinError(long status);
+        private static extern uint LsaNtStatusToWinError(uint status);
         #endregion
 
         /// <summary>
@@ -251,16 +251,15 @@ namespace PowerShellRunner
             // and domainNameLength; its result is expected to be false.
             bool LookupAccountNameResult = LookupAccountName(string.Empty, accountName, Sid, ref cbSid, domainName, ref domainNameLength, ref use);
             domainName = new StringBuilder(domainNameLength);
-            // The SID comes from AllocHGlobal, and the cleanup below uses FreeSid on it.
+            // The SID comes from AllocHGlobal, so the cleanup below frees it with FreeHGlobal.
             Sid = Marshal.AllocHGlobal(cbSid);
             bool lookupResult = LookupAccountName(string.Empty, accountName, Sid, ref cbSid, domainName, ref domainNameLength, ref use);
             // Read at once: the Console calls below are imports that record a last error of their own.
             int lookupError = Marshal.GetLastWin32Error();
 
             Console.WriteLine("LookupAccountName result = " + lookupResult);
-            // IsValidSid is called before lookupResult is checked, so on a failed lookup it
-            // inspects a buffer that was never filled.
-            Console.WriteLine("IsValidSid: " + IsValidSid(Sid));
+            // A failed lookup leaves the buffer unfilled, so IsValidSid is asked only after a success.
+            Console.WriteLine("IsValidSid: " + (lookupResult && IsValidSid(Sid)));
             Console.WriteLine("LookupAccountName domainName: " + domainName);
 
             if (!lookupResult)
@@ -307,6 +306,7 @@ namespace PowerShellRunner
                     userRights[0].MaximumLength = (ushort)((userRight.Length + 1) * 2);
 
                     Err = LsaNtStatusToWinError(LsaAddAccountRights(policyHandle, Sid, userRights, 1));
+                    Marshal.FreeHGlobal(userRights[0].Buffer);
                     if (Err != 0)
                     {
                         Console.WriteLine("LsaAddAccountRights failed: " + Err);
@@ -316,10 +316,10 @@ namespace PowerShellRunner
                     // set only in that case.
                     LsaClose(policyHandle);
                 }
-
-                // The sid that was allocated should be freed.
-                FreeSid(Sid);
             }
+
+            // The sid that was allocated is freed whether or not the lookup succeeded.
+            Marshal.FreeHGlobal(Sid);
 
             // Returns 0 on success, otherwise the Win32 error from whichever step failed first.
             return Err;

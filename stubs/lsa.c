@@ -108,12 +108,12 @@ uint32_t LsaOpenPolicy(LsaUnicodeString *system_name, void *object_attributes, i
     return 0;
 }
 
-int64_t LsaAddAccountRights(void *policy_handle, const unsigned char *sid, LsaUnicodeString *rights, int64_t count)
+uint32_t LsaAddAccountRights(void *policy_handle, const unsigned char *sid, LsaUnicodeString *rights, uint32_t count)
 {
     const char *granted[64];
-    if (count < 0 || count > 64)
+    if (count > 64)
         return STATUS_INVALID_PARAMETER;
-    for (int64_t i = 0; i < count; i++) {
+    for (uint32_t i = 0; i < count; i++) {
         char name[128] = "";
         for (int c = 0; c < rights[i].Length / 2 && c < (int)sizeof name - 1; c++)
             name[c] = (char)rights[i].Buffer[c];
@@ -134,7 +134,7 @@ int64_t LsaAddAccountRights(void *policy_handle, const unsigned char *sid, LsaUn
     uint32_t sub[5];
     memcpy(sub, sid + 8, sizeof sub);
     snprintf(sid_text, sizeof sid_text, "S-1-5-%u-%u-%u-%u-%u", sub[0], sub[1], sub[2], sub[3], sub[4]);
-    for (int64_t i = 0; i < count; i++) {
+    for (uint32_t i = 0; i < count; i++) {
         char wanted[256], line[256];
         snprintf(wanted, sizeof wanted, "%s %s\n", sid_text, granted[i]);
         int found = 0;
@@ -159,9 +159,9 @@ void FreeSid(void *sid)
     free(sid);
 }
 
-int64_t LsaNtStatusToWinError(int64_t status)
+uint32_t LsaNtStatusToWinError(uint32_t status)
 {
-    switch ((uint32_t)status) {
+    switch (status) {
     case 0:
         return 0;
     case STATUS_ACCESS_DENIED:
