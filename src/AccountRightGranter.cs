@@ -249,7 +249,7 @@ namespace PowerShellRunner
 
             // The first call, with a zero-length buffer, only reports the sizes needed in cbSid
             // and domainNameLength; its result is expected to be false.
-            bool LookupAccountNameResult = LookupAccountName(string.Empty, accountName, Sid, ref cbSid, domainName, ref domainNameLength, ref use);
+            LookupAccountName(string.Empty, accountName, Sid, ref cbSid, domainName, ref domainNameLength, ref use);
             domainName = new StringBuilder(domainNameLength);
             // The SID comes from AllocHGlobal, so the cleanup below frees it with FreeHGlobal.
             Sid = Marshal.AllocHGlobal(cbSid);
@@ -273,7 +273,7 @@ namespace PowerShellRunner
                 LsaUnicodeString systemName = new LsaUnicodeString();
                 // Requests every policy access bit listed in PolicyAccessRights (0x0001 through
                 // 0x1000 combined give 0x1fff), so the caller needs administrative rights.
-                var desiredAccess = (int)0x00001fff;
+                var desiredAccess = 0x00001fff;
 
                 IntPtr policyHandle = IntPtr.Zero;
 

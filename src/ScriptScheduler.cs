@@ -270,7 +270,7 @@ namespace PowerShellRunner
                                 System.Management.Automation.RunspaceInvoke policyInvoker = new System.Management.Automation.RunspaceInvoke(runspace);
                                 // The policy name is appended unquoted to the command text, so it
                                 // must be a single word.
-                                System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> execResult = policyInvoker.Invoke("Set-ExecutionPolicy " + executionPolicy);
+                                policyInvoker.Invoke("Set-ExecutionPolicy " + executionPolicy);
                             }
                             catch (Exception setException)
                             {
@@ -301,7 +301,7 @@ namespace PowerShellRunner
                 using (System.Management.Automation.PowerShell powerShell = System.Management.Automation.PowerShell.Create())
                 {
                     powerShell.Runspace = runspace;
-                    System.Management.Automation.PowerShell command = powerShell.AddCommand(scriptPath);
+                    powerShell.AddCommand(scriptPath);
                     System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> results = new System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject>();
                     try
                     {
@@ -346,11 +346,11 @@ namespace PowerShellRunner
                 using (System.Management.Automation.PowerShell powerShell = System.Management.Automation.PowerShell.Create())
                 {
                     powerShell.Runspace = runspace;
-                    System.Management.Automation.PowerShell command = powerShell.AddCommand(scriptPath);
+                    powerShell.AddCommand(scriptPath);
                     foreach (string parameter in parameters)
                     {
                         // Parameters are bound positionally in list order.
-                        System.Management.Automation.PowerShell argument = powerShell.AddArgument(parameter);
+                        powerShell.AddArgument(parameter);
                     }
 
                     System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> results = new System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject>();
@@ -411,7 +411,7 @@ namespace PowerShellRunner
                             scriptFilePath + "\" " + arguments;
                     process.StartInfo.RedirectStandardOutput = true;
                     process.StartInfo.RedirectStandardError = true;
-                    bool started = process.Start();
+                    process.Start();
                     // Both streams are read while the script runs, so a script that writes more
                     // than a pipe holds does not block on its write.
                     System.Threading.Tasks.Task<string> outputRead = process.StandardOutput.ReadToEndAsync();
