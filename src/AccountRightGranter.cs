@@ -2,7 +2,6 @@ namespace PowerShellRunner
 {
     using System;
     using System.Runtime.InteropServices;
-    using System.Security.Principal;
     using System.Text;
 
     /// <summary>

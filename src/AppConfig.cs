@@ -1,7 +1,6 @@
 namespace PowerShellRunner
 {
     using System.Configuration;
-    using System.Linq;
 
     /// <summary>
     /// Procedures for loading/saving key-value pairs for application configuration files.

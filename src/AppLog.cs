@@ -2,7 +2,6 @@ namespace PowerShellRunner
 {
     using System;
     using log4net;
-    using log4net.Config;
 
     /// <summary>
     /// Logger Utility.

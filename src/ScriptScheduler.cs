@@ -9,9 +9,6 @@ namespace PowerShellRunner
     using System.Linq;
     using System.Reflection;
     using System.Text;
-    using System.Threading;
-    using System.Reflection.Emit;
-    using System.Security.Principal;
 
     /// <summary>
     /// Runs the session release PowerShell script on a schedule.
