@@ -77,17 +77,17 @@ namespace PowerShellRunner
                     throw new FileNotFoundException("File Not Found in Path: " + settingsPath);
                 }
 
-                IniFile management = new IniFile(settingsPath);
+                IniFile iniFile = new IniFile(settingsPath);
                 // ToLower makes the type match case-insensitive; any value other than "citrix",
                 // including a missing one, takes the Horizon branch.
-                var environmentType = management.ReadValue("Settings", "type").ToLower();
+                var environmentType = iniFile.ReadValue("Settings", "type").ToLower();
 
                 // The script's positional parameters depend on this branch: citrix passes (type,
                 // users), the other branch passes (installDirectory, userName, password, domain,
                 // users). Their order must match what the script expects.
                 if (string.Equals(environmentType, "citrix"))
                 {
-                    string users = management.ReadValue("Settings", "users");
+                    string users = iniFile.ReadValue("Settings", "users");
                     scriptParameters.Add(environmentType);
                     scriptParameters.Add(users);
                     scriptPath = Path.Combine(Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath), "ReleaseSessions.ps1");
@@ -99,9 +99,9 @@ namespace PowerShellRunner
                 else
                 {
                     string installDirectory = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().CodeBase).LocalPath);
-                    string userList = management.ReadValue("Settings", "users");
-                    string connectUser = management.ReadValue("Settings", "HorizonConnectUser");
-                    string connectPassword = management.ReadValue("Settings", "HorizonConnectPassword");
+                    string userList = iniFile.ReadValue("Settings", "users");
+                    string connectUser = iniFile.ReadValue("Settings", "HorizonConnectUser");
+                    string connectPassword = iniFile.ReadValue("Settings", "HorizonConnectPassword");
                     // The stored password is kept obscured in the INI file and is turned back into
                     // plain text here before it is handed to the script.
                     connectPassword = ValueProtector.DeobfuscateValue(connectPassword);
@@ -121,7 +121,7 @@ namespace PowerShellRunner
 
                 // Convert.ToInt32 throws on non-numeric text, which fails the whole load; an empty
                 // value gives 0, which makes the script due on every 5 second poll.
-                int intervalInMinutes = Convert.ToInt32(management.ReadValue("Settings", "PSExecutionIntervalInMins"));
+                int intervalInMinutes = Convert.ToInt32(iniFile.ReadValue("Settings", "PSExecutionIntervalInMins"));
                 executionIntervalSeconds = TimeSpan.FromMinutes(intervalInMinutes).TotalSeconds;
 
                 AppConfig appConfig = new AppConfig();
